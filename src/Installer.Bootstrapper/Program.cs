@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Installer.Bootstrapper;
+using Installer.Bootstrapper.Models;
 using Installer.Bootstrapper.Services;
 
 internal class Program
