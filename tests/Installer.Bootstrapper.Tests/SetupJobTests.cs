@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using Installer.Bootstrapper.Models;
 using Installer.Bootstrapper.Services;
 using PackageBuilder;
 using Xunit;
@@ -139,7 +140,7 @@ public sealed class SetupJobTests : SetupTestFolder
         Assert.StartsWith("Dry run succeeded.", enOutput);
     }
 
-    private Models.BootstrapExtractionResult Extract(string package, params string[] args)
+    private BootstrapExtractionResult Extract(string package, params string[] args)
     {
         var options = new BootstrapOptionsParser().Parse(["--package", package, "--extract-root", ExtractRoot, .. args]);
         return new SetupPackageExtractor(new BootstrapLocalizationService()).Extract(options);
