@@ -81,10 +81,10 @@ public static class SetupPackageBuilder
             payload = encryptor.TransformFinalBlock(zip, 0, zip.Length);
         }
 
-        byte[] trailer = [.. iv, .. salt, .. Marker, .. BitConverter.GetBytes((long)payload.Length)];
+        byte[] markerAndLength = [.. Marker, .. BitConverter.GetBytes((long)payload.Length)];
         using var macHmac = new HMACSHA256(Sha256([.. masterKey, .. Encoding.UTF8.GetBytes("mac")]));
-        var mac = macHmac.ComputeHash([.. payload, .. trailer]);
-        return [.. payload, .. iv, .. salt, .. mac, .. trailer.Skip(iv.Length + salt.Length)];
+        var mac = macHmac.ComputeHash([.. payload, .. iv, .. salt, .. markerAndLength]);
+        return [.. payload, .. iv, .. salt, .. mac, .. markerAndLength];
     }
 
     // A new Setup.exe: the built Setup.exe + a .thpkg keyed to exactly those bytes + marker + the .thpkg's length.
