@@ -34,7 +34,7 @@ internal class Program
                 {
                     try
                     {
-                        var progress = new Progress<Installer.Bootstrapper.Models.BootstrapProgressUpdate>(update =>
+                        var progress = new Progress<BootstrapProgressUpdate>(update =>
                         {
                             preparationForm.UpdateProgress(update);
                         });
